@@ -778,12 +778,7 @@ namespace plugins
         {
             // configura segurança para TLS 1.2
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            ServicePointManager.ServerCertificateValidationCallback = delegate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert,
-                                                                                 System.Security.Cryptography.X509Certificates.X509Chain chain,
-                                                                                 System.Net.Security.SslPolicyErrors sslPolicyErrors)
-            {
-                return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
-            };
+            ServicePointManager.ServerCertificateValidationCallback = ValidaCertificado;
 
             // The payload goes inside CDATA without escaping, so it must never contain the
             // sequence "]]>", which would end the section early. The operation name is used
