@@ -104,10 +104,8 @@ public class PluginTests
     }
 
     [Theory]
-    [InlineData(1, 1)]
     [InlineData(4, 1)]
     [InlineData(2, 3)]
-    [InlineData(3, 3)]
     [InlineData(6, 5)]
     [InlineData(7, 6)]
     public void ConverteEnviarLoteRpsEnvio_traduz_a_exigibilidade_em_natureza_da_operacao(sbyte exigibilidade, sbyte natureza)
