@@ -1,6 +1,6 @@
-// Stand-in for the zensarix NFS-e webservice, which no machine here can reach. It answers the one
-// SOAP operation the plug-in posts, ConsultarNfsePorRps, from the NFS-e held in a data file, in
-// the layout the plug-in's formataResposta takes apart.
+// Stand-in for the zensarix NFS-e webservice, which no machine here can reach. It answers the two
+// SOAP operations the plug-in posts, ConsultarNfsePorRps and ConsultarLoteRps, from the NFS-e held
+// in a data file, in the layout the plug-in's formataResposta takes apart.
 using System;
 using System.IO;
 using System.Net;
@@ -72,37 +72,69 @@ namespace zensarix
             }
         }
 
-        /// <summary>The SOAP reply to one posted envelope; throws on anything but ConsultarNfsePorRps.</summary>
+        /// <summary>The SOAP reply to one posted envelope; throws on anything but ConsultarNfsePorRps and ConsultarLoteRps.</summary>
         public string Responde(string soap)
         {
             XmlDocument envelope = new XmlDocument();
             envelope.LoadXml(soap);
-            XmlNode xml = envelope.SelectSingleNode("//*[local-name()='ConsultarNfsePorRps']/*[local-name()='xml']");
-            if (xml == null)
+            XmlNode xml = envelope.SelectSingleNode("//*[local-name()='Body']/*/*[local-name()='xml']");
+            string operacao = xml == null ? null : xml.ParentNode.LocalName;
+            if (operacao != "ConsultarNfsePorRps" && operacao != "ConsultarLoteRps")
             {
                 throw new InvalidOperationException("Operação não atendida por este serviço.");
             }
             XmlDocument pedido = new XmlDocument();
             pedido.LoadXml(xml.InnerText.Trim('\uFEFF', ' ', '\r', '\n'));
+            string interna = operacao == "ConsultarLoteRps" ? Lote(pedido) : Rps(pedido);
+            return DECLARACAO + "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ns1=\"http://nfse.zensarix.rs.gov.br/webservice/index/producao\">" +
+                "<SOAP-ENV:Body><ns1:" + operacao + "Response><return>" + interna.Replace("<", "&lt;").Replace(">", "&gt;") +
+                "</return></ns1:" + operacao + "Response></SOAP-ENV:Body></SOAP-ENV:Envelope>";
+        }
+
+        /// <summary>The NFS-e of the RPS and provider asked for, or error E10.</summary>
+        private string Rps(XmlDocument pedido)
+        {
             string numero = Valor(pedido, "IdentificacaoRps", "Numero");
             string serie = Valor(pedido, "IdentificacaoRps", "Serie");
             string tipo = Valor(pedido, "IdentificacaoRps", "Tipo");
             string cnpj = Valor(pedido, "Prestador", "Cnpj");
-
-            string interna = DECLARACAO + "<ii:ErroWebServiceResposta xmlns:ii=\"urn:BravoLin\"><ii:CodigoErro>E10</ii:CodigoErro><ii:MensagemErro>RPS " +
-                numero + " série " + serie + " tipo " + tipo + " do prestador " + cnpj + " não encontrado.</ii:MensagemErro></ii:ErroWebServiceResposta>";
             foreach (XmlNode nota in notas.SelectNodes("//*[local-name()='CompNfse']"))
             {
                 if (Valor(nota, "IdentificacaoRps", "Numero") == numero && Valor(nota, "IdentificacaoRps", "Serie") == serie &&
                     Valor(nota, "IdentificacaoRps", "Tipo") == tipo && Valor(nota, "IdentificacaoPrestador", "Cnpj") == cnpj)
                 {
-                    interna = DECLARACAO + "<ConsultarNfseRpsResposta xmlns:ii=\"urn:BravoLin\">" + nota.OuterXml + "</ConsultarNfseRpsResposta>";
-                    break;
+                    return DECLARACAO + "<ConsultarNfseRpsResposta xmlns:ii=\"urn:BravoLin\">" + nota.OuterXml + "</ConsultarNfseRpsResposta>";
                 }
             }
-            return DECLARACAO + "<SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ns1=\"http://nfse.zensarix.rs.gov.br/webservice/index/producao\">" +
-                "<SOAP-ENV:Body><ns1:ConsultarNfsePorRpsResponse><return>" + interna.Replace("<", "&lt;").Replace(">", "&gt;") +
-                "</return></ns1:ConsultarNfsePorRpsResponse></SOAP-ENV:Body></SOAP-ENV:Envelope>";
+            return Erro("RPS " + numero + " série " + serie + " tipo " + tipo + " do prestador " + cnpj + " não encontrado.");
+        }
+
+        /// <summary>The provider's NFS-e in the batch of the protocol asked for, or error E10.</summary>
+        private string Lote(XmlDocument pedido)
+        {
+            string protocolo = pedido.SelectSingleNode("//*[local-name()='Protocolo']").InnerText.Trim();
+            string cnpj = Valor(pedido, "Prestador", "Cnpj");
+            StringBuilder lista = new StringBuilder();
+            foreach (XmlElement lote in notas.SelectNodes("//Lote"))
+            {
+                foreach (XmlNode nota in lote.SelectNodes("*[local-name()='CompNfse']"))
+                {
+                    if (lote.GetAttribute("Protocolo") == protocolo && Valor(nota, "IdentificacaoPrestador", "Cnpj") == cnpj)
+                    {
+                        lista.Append(nota.OuterXml);
+                    }
+                }
+            }
+            if (lista.Length == 0)
+            {
+                return Erro("Lote de protocolo " + protocolo + " do prestador " + cnpj + " não encontrado.");
+            }
+            return DECLARACAO + "<ConsultarLoteRpsResposta xmlns:ii=\"urn:BravoLin\"><ListaNfse>" + lista + "</ListaNfse></ConsultarLoteRpsResposta>";
+        }
+
+        private static string Erro(string mensagem)
+        {
+            return DECLARACAO + "<ii:ErroWebServiceResposta xmlns:ii=\"urn:BravoLin\"><ii:CodigoErro>E10</ii:CodigoErro><ii:MensagemErro>" + mensagem + "</ii:MensagemErro></ii:ErroWebServiceResposta>";
         }
 
         /// <summary>Text of the first pai/filho pair below no, by local names; null when absent.</summary>
