@@ -15,7 +15,7 @@ namespace integrador
         {
             if (args.Length < 3)
             {
-                Console.Error.WriteLine("uso: integrador.exe <EnviarLoteRpsSincrono|ConsultarLoteRps|ConsultarNfseRps|ConsultarNfse> <pedido.xml> <url> [resposta-guardada.xml]");
+                Console.Error.WriteLine("uso: integrador.exe <EnviarLoteRpsSincrono|ConsultarLoteRps|ConsultarNfseRps|ConsultarNfse> <pedido.xml> <url>");
                 return 2;
             }
             IPluginSolucao plugin = new plugins.plugin_bravolin_zensarix_v204();
@@ -26,7 +26,7 @@ namespace integrador
             Console.Error.WriteLine("Producao: " + producao);
             Console.Error.WriteLine("Homologacao: " + homologacao);
 
-            string resposta = args.Length > 3 ? File.ReadAllText(args[3]) : null;
+            string resposta = null;
             switch (args[0])
             {
                 case "EnviarLoteRpsSincrono":

@@ -34,27 +34,40 @@ public class PluginTests
         return textos;
     }
 
-    /// <summary>A webservice reply in the SOAP layout the plug-in takes apart.</summary>
-    private static string Envelope(string interna)
+    private static zensarix.Servidor Servidor()
     {
-        return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><SOAP-ENV:Envelope xmlns:SOAP-ENV=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:ns1=\"http://nfse.zensarix.rs.gov.br/webservice/index/producao\"><SOAP-ENV:Body><ns1:ConsultarNfsePorRpsResponse><return>" +
-            ("<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + interna).Replace("<", "&lt;").Replace(">", "&gt;") + "</return></ns1:ConsultarNfsePorRpsResponse></SOAP-ENV:Body></SOAP-ENV:Envelope>";
+        zensarix.Servidor servidor = new zensarix.Servidor("http://127.0.0.1:18089/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/zensarix/notas.xml"));
+        servidor.Inicia();
+        return servidor;
     }
 
     [Fact]
-    public void ConsultarLoteRps_formata_a_resposta_recebida()
+    public void ConsultarLoteRps_consulta_o_webservice()
     {
-        BeltaroConsultarLoteRpsEnvio envio = new BeltaroConsultarLoteRpsEnvio { ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = Prestador(), Protocolo = "77" } };
-        Func<string, string> consulta = recebida => { plugin.BeltaroConsultarLoteRps(envio, "http://127.0.0.1:1/", null, ref recebida); return recebida; };
+        zensarix.Servidor servidor = Servidor();
+        try
+        {
+            Func<string, string, string> consulta = (protocolo, url) =>
+            {
+                string resposta = "<resposta que o integrador tinha/>";
+                BeltaroConsultarLoteRpsEnvio envio = new BeltaroConsultarLoteRpsEnvio { ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio { Prestador = Prestador(), Protocolo = protocolo } };
+                plugin.BeltaroConsultarLoteRps(envio, url, null, ref resposta);
+                return resposta;
+            };
+            string lote = consulta("2026110001", "http://127.0.0.1:18089/");
+            Assert.StartsWith("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse>", lote);
+            Assert.Contains("<Numero>2026000101</Numero>", lote);
+            Assert.Contains("<Numero>2026000102</Numero>", lote);
 
-        string nota = consulta(Envelope("<ConsultarNfseRpsResposta xmlns:ii=\"urn:BravoLin\"><CompNfse><Nfse><InfNfse><Numero>31</Numero><PrestadorServico><IdentificacaoPrestador><Cnpj>" +
-            CNPJ + "</Cnpj></IdentificacaoPrestador></PrestadorServico></InfNfse></Nfse></CompNfse></ConsultarNfseRpsResposta>"));
-        Assert.StartsWith("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse><CompNfse><Nfse><InfNfse><Numero>31</Numero>", nota);
+            Assert.Equal("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E10</Codigo>" +
+                "<Mensagem>Lote de protocolo 77 do prestador " + CNPJ + " não encontrado.</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>", consulta("77", "http://127.0.0.1:18089/"));
 
-        string erro = consulta(Envelope("<ii:ErroWebServiceResposta xmlns:ii=\"urn:BravoLin\"><ii:CodigoErro>E10</ii:CodigoErro><ii:MensagemErro>Lote 77 inexistente</ii:MensagemErro></ii:ErroWebServiceResposta>"));
-        Assert.Equal("<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E10</Codigo><Mensagem>Lote 77 inexistente</Mensagem></MensagemRetorno></ListaMensagemRetorno></ConsultarLoteRpsResposta>", erro);
-
-        Assert.Contains("<Codigo>E99</Codigo>", consulta("serviço indisponível"));
+            Assert.Contains("<Codigo>E99</Codigo>", consulta("2026110001", "http://127.0.0.1:1/"));
+        }
+        finally
+        {
+            servidor.Para();
+        }
     }
 
     [Fact]
@@ -167,8 +180,7 @@ public class PluginTests
     [Fact]
     public void ConsultarNfseRps_consulta_o_webservice()
     {
-        zensarix.Servidor servidor = new zensarix.Servidor("http://127.0.0.1:18089/", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/zensarix/notas.xml"));
-        servidor.Inicia();
+        zensarix.Servidor servidor = Servidor();
         try
         {
             Func<string, string> consulta = numero =>

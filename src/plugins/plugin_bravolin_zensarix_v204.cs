@@ -71,7 +71,10 @@ namespace plugins
             {
                 XmlDocument docXML = new XmlDocument();
 
-                resposta = formataResposta(resposta);
+                // envia para o webservice
+                string retornoWebservice = transmite(url, certificado, "ConsultarLoteRps", xmlEnvioOrig);
+                Log.WriteLine("RESPOSTA\r\n" + retornoWebservice);
+                resposta = formataResposta(retornoWebservice);
                 
                 docXML.LoadXml(resposta);
                 // The "*" namespace matches the list under any namespace. An empty self-closing
@@ -829,6 +832,8 @@ namespace plugins
                        .Replace("</ns1:ConsultarNfsePorRpsResponse>", "")
                        .Replace("<ns1:RecepcionarLoteRpsResponse>", "")
                        .Replace("</ns1:RecepcionarLoteRpsResponse>", "")
+                       .Replace("<ns1:ConsultarLoteRpsResponse>", "")
+                       .Replace("</ns1:ConsultarLoteRpsResponse>", "")
                        .Replace("&lt;", "<")
                        .Replace("&gt;", ">")
                        .Replace("ii:", "")
