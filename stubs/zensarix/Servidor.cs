@@ -117,9 +117,13 @@ namespace zensarix
             StringBuilder lista = new StringBuilder();
             foreach (XmlElement lote in notas.SelectNodes("//Lote"))
             {
+                if (lote.GetAttribute("Protocolo") != protocolo)
+                {
+                    continue;
+                }
                 foreach (XmlNode nota in lote.SelectNodes("*[local-name()='CompNfse']"))
                 {
-                    if (lote.GetAttribute("Protocolo") == protocolo && Valor(nota, "IdentificacaoPrestador", "Cnpj") == cnpj)
+                    if (Valor(nota, "IdentificacaoPrestador", "Cnpj") == cnpj)
                     {
                         lista.Append(nota.OuterXml);
                     }
