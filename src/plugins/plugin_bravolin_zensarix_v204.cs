@@ -797,11 +797,11 @@ namespace plugins
             // one, so the body starts at "<soapenv". ContentLength is a byte count, which exceeds
             // the character count whenever the text holds accented characters.
             UTF8Encoding utf8WithoutBom = new UTF8Encoding();
-            byte[] jsonBytes = utf8WithoutBom.GetBytes(soap);
-            request.ContentLength = jsonBytes.Length;
+            byte[] soapBytes = utf8WithoutBom.GetBytes(soap);
+            request.ContentLength = soapBytes.Length;
 
             Stream stream = request.GetRequestStream();
-            stream.Write(jsonBytes, 0, jsonBytes.Length);
+            stream.Write(soapBytes, 0, soapBytes.Length);
             stream.Close();
 
             // GetResponse throws WebException for HTTP error statuses such as a SOAP fault, so no
