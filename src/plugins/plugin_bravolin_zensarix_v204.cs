@@ -857,7 +857,7 @@ namespace plugins
 
         /// <summary>
         /// Flattens the webservice error list into one ABRASF MensagemRetorno. QtdErros is the
-        /// child count of the first ListaMensagemRetorno, and QtdMensagens is the child count of
+        /// child count of the first ListaMensagemRetorno, and QtdCampos is the child count of
         /// the first MensagemRetorno. Every message is read with that same count, so a later
         /// message with fewer children makes Item(j) return null and the loop throw. All fields
         /// land side by side in a single MensagemRetorno: two messages with Codigo and Mensagem
@@ -871,11 +871,11 @@ namespace plugins
             XmlNodeList mensagens = documento.GetElementsByTagName("MensagemRetorno", "*"); // mensagens ABRASF
             XmlNodeList lista_erro = documento.GetElementsByTagName("ListaMensagemRetorno", "*"); // mensagens presentes no retorno
             int QtdErros = lista_erro[0].ChildNodes.Count;
-            int QtdMensagens = mensagens[0].ChildNodes.Count;
+            int QtdCampos = mensagens[0].ChildNodes.Count;
 
             for(int i = 0; i < QtdErros; i++ )
             {
-                for (int j = 0; j < QtdMensagens; j++)
+                for (int j = 0; j < QtdCampos; j++)
                 {
                     XmlNode mensagem = mensagens[i].ChildNodes.Item(j);
                     list_erros = (list_erros + "<" + mensagem.Name + ">" + mensagem.InnerText + "</" + mensagem.Name + ">").TrimEnd(' ');
